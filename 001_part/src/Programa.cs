@@ -150,6 +150,13 @@ internal static partial class Programa
         void SetPath([MarshalAs(UnmanagedType.LPWStr)] string pszFile);
     }
 
+    // Objeto de acceso directo del shell (coclass ShellLink), creado con CoCreateInstance.
+    [ComImport]
+    [Guid("00021401-0000-0000-C000-000000000046")]
+    class ShellLink
+    {
+    }
+
     /// <summary>
     /// The shell link in AccesoDirecto is a COM object, which needs a single-threaded apartment.
     /// </summary>
