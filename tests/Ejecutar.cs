@@ -22,23 +22,30 @@ internal static class Ejecutar
         return d;
     }
 
-    public static string Argumentos(string[] args)
+    public static Process Iniciar(string exe, params string[] args)
     {
-        return string.Join(" ", args.Select(a => "\"" + a.Replace("\"", "\\\"") + "\""));
-    }
-
-    public static Resultado Programa(params string[] args)
-    {
-        var psi = new ProcessStartInfo("mono", "\"" + Path.Combine(Bin, "Programa.exe") + "\" " + Argumentos(args));
+        var psi = new ProcessStartInfo(exe, string.Join(" ", args.Select(a => "\"" + a.Replace("\"", "\\\"") + "\"")));
         psi.UseShellExecute = false;
+        psi.RedirectStandardInput = true;
         psi.RedirectStandardOutput = true;
         psi.RedirectStandardError = true;
-        using (var p = Process.Start(psi))
+        return Process.Start(psi);
+    }
+
+    public static Resultado Correr(string exe, params string[] args)
+    {
+        using (var p = Iniciar(exe, args))
         {
+            p.StandardInput.Close();
             var error = p.StandardError.ReadToEndAsync();
             string salida = p.StandardOutput.ReadToEnd();
             p.WaitForExit();
             return new Resultado { Codigo = p.ExitCode, Salida = salida, Error = error.Result };
         }
+    }
+
+    public static Resultado Programa(params string[] args)
+    {
+        return Correr("mono", new[] { Path.Combine(Bin, "Programa.exe") }.Concat(args).ToArray());
     }
 }
