@@ -11,14 +11,14 @@
 #include <stdlib.h>
 #include <string.h>
 
+#include "utf8.h"
+
 #define ERROR_INVALID_PARAMETER 87
 #define ERROR_INSUFFICIENT_BUFFER 122
 #define ERROR_INVALID_LEVEL 124
 #define ERROR_GEN_FAILURE 31
 #define ERROR_NOT_FOUND 1168
 #define ERROR_INVALID_PRINTER_NAME 1801
-
-typedef uint16_t wchar16;
 
 typedef struct {
     wchar16 *pPrinterName, *pServerName;
@@ -54,35 +54,6 @@ static int falla(int error)
 {
     errno = error;
     return 0;
-}
-
-static char *a_utf8(const wchar16 *s)
-{
-    size_t n = 0;
-    while (s[n]) n++;
-    char *r = malloc(n * 3 + 1), *d = r;
-    for (size_t i = 0; i < n; i++) {
-        uint32_t c = s[i];
-        if (c >= 0xD800 && c < 0xDC00 && s[i + 1] >= 0xDC00 && s[i + 1] < 0xE000)
-            c = 0x10000 + ((c - 0xD800) << 10) + (s[++i] - 0xDC00);
-        if (c < 0x80) {
-            *d++ = c;
-        } else if (c < 0x800) {
-            *d++ = 0xC0 | c >> 6;
-            *d++ = 0x80 | (c & 0x3F);
-        } else if (c < 0x10000) {
-            *d++ = 0xE0 | c >> 12;
-            *d++ = 0x80 | (c >> 6 & 0x3F);
-            *d++ = 0x80 | (c & 0x3F);
-        } else {
-            *d++ = 0xF0 | c >> 18;
-            *d++ = 0x80 | (c >> 12 & 0x3F);
-            *d++ = 0x80 | (c >> 6 & 0x3F);
-            *d++ = 0x80 | (c & 0x3F);
-        }
-    }
-    *d = 0;
-    return r;
 }
 
 /* Writes s as UTF-16 with its null to d, when d is not null; returns the bytes that takes. */

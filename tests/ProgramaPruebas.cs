@@ -1,4 +1,5 @@
 using System;
+using System.IO;
 using Xunit;
 
 public class ProgramaPruebas
@@ -18,5 +19,25 @@ public class ProgramaPruebas
             Assert.Equal(2, r.Codigo);
             Assert.StartsWith(UsoPrefijo, r.Error);
         }
+    }
+
+    [Fact]
+    public void AccesoDirectoCreaYReemplazaElArchivo()
+    {
+        string carpeta = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"));
+        Directory.CreateDirectory(carpeta);
+        try
+        {
+            string lnk = Path.Combine(carpeta, "Programa.lnk");
+            Assert.Equal(0, Ejecutar.Programa("acceso-directo", lnk, "/opt/a/Programa.exe", "/opt/a", "Programa de impresión").Codigo);
+            Assert.Equal(new[] { "Destino=/opt/a/Programa.exe", "Carpeta=/opt/a", "Descripcion=Programa de impresión", "Mostrar=7" },
+                File.ReadAllLines(lnk));
+
+            Assert.Equal(0, Ejecutar.Programa("acceso-directo", lnk, "/opt/b/Otro.exe", "/opt/b", "Otro").Codigo);
+            Assert.Equal("Destino=/opt/b/Otro.exe", File.ReadAllLines(lnk)[0]);
+
+            Assert.Equal(1, Ejecutar.Programa("acceso-directo", Path.Combine(carpeta, "no", "a.lnk"), "/a", "/", "x").Codigo);
+        }
+        finally { Directory.Delete(carpeta, true); }
     }
 }
