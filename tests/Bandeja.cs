@@ -12,6 +12,9 @@ using System.Windows.Forms;
 internal sealed class Bandeja : IDisposable
 {
     public static readonly string PuenteExe = Path.Combine(Ejecutar.Bin, "AnfitrionPrograma-bridge-win.exe");
+    // The program's folder: under the test runner, the runner's. The bridge logs there.
+    public static readonly string Carpeta = Path.GetDirectoryName(Application.ExecutablePath);
+    static readonly string Log = Path.Combine(Carpeta, "puente.log");
     public static readonly Assembly Anfitrion = Assembly.LoadFrom(Path.Combine(Ejecutar.Bin, "AnfitrionPrograma.exe"));
     const BindingFlags Privado = BindingFlags.NonPublic | BindingFlags.Instance | BindingFlags.Static;
 
@@ -20,6 +23,7 @@ internal sealed class Bandeja : IDisposable
     static Control ui;
 
     readonly ManualResetEvent terminada = new ManualResetEvent(false);
+    readonly bool habiaLog = File.Exists(Log);
     NotifyIcon icono;
 
     static Control IniciarHilo()
@@ -67,6 +71,20 @@ internal sealed class Bandeja : IDisposable
         return icono.ContextMenuStrip.Items.OfType<ToolStripMenuItem>().First(i => i.Text == texto);
     }
 
+    // Shows and closes the menu, so that its Opening handler sets the item as a user sees it.
+    public ToolStripMenuItem Abierto(string texto)
+    {
+        return EnUi(() =>
+        {
+            icono.ContextMenuStrip.Show();
+            icono.ContextMenuStrip.Close();
+            return Item(texto);
+        });
+    }
+
+    // Texts of the open windows; Mono shows a balloon as a window of its own.
+    public string Ventanas { get { return EnUi(() => string.Join("\n", Application.OpenForms.Cast<Form>().Select(f => f.Text))); } }
+
     public void Clic(string texto)
     {
         EnUi(() => { Item(texto).PerformClick(); return 0; });
@@ -81,6 +99,7 @@ internal sealed class Bandeja : IDisposable
         if (!terminada.WaitOne(0)) Clic("Salir");
         terminada.WaitOne(10000);
         foreach (int pid in Puentes()) Ejecutar.Correr("kill", pid.ToString());
+        if (!habiaLog) File.Delete(Log);
     }
 
     // Live bridge processes, as /proc shows them.
