@@ -13,13 +13,11 @@ if [ ${#faltan[@]} -gt 0 ]; then
     DEBIAN_FRONTEND=noninteractive apt-get install -y --no-install-recommends "${faltan[@]}"
 fi
 
-if ! lpstat -r 2>/dev/null | grep -q "is running"; then
+for _ in $(seq 1 50); do
+    lpstat -r 2>/dev/null | grep -q "is running" && break
     pgrep -x cupsd >/dev/null || cupsd
-    for _ in $(seq 1 50); do
-        lpstat -r 2>/dev/null | grep -q "is running" && break
-        sleep 0.2
-    done
-fi
+    sleep 0.2
+done
 lpstat -r | grep -q "is running"
 
 if ! lpstat -p Oficina >/dev/null 2>&1; then

@@ -15,7 +15,7 @@ internal sealed class Bandeja : IDisposable
     // The program's folder: under the test runner, the runner's. The bridge logs there.
     public static readonly string Carpeta = Path.GetDirectoryName(Application.ExecutablePath);
     static readonly string Log = Path.Combine(Carpeta, "puente.log");
-    public static readonly Assembly Anfitrion = Assembly.LoadFrom(Path.Combine(Ejecutar.Bin, "AnfitrionPrograma.exe"));
+    static readonly Assembly Anfitrion = Assembly.LoadFrom(Path.Combine(Ejecutar.Bin, "AnfitrionPrograma.exe"));
     const BindingFlags Privado = BindingFlags.NonPublic | BindingFlags.Instance | BindingFlags.Static;
 
     // Mono's Windows Forms posts WM_QUIT to the first UI thread, so every Anfitrion runs on that one.
@@ -66,7 +66,7 @@ internal sealed class Bandeja : IDisposable
         return (T)ui.Invoke(f);
     }
 
-    public ToolStripMenuItem Item(string texto)
+    ToolStripMenuItem Item(string texto)
     {
         return icono.ContextMenuStrip.Items.OfType<ToolStripMenuItem>().First(i => i.Text == texto);
     }
