@@ -302,7 +302,6 @@ int EnumJobs(Impresora *h, int primero, int numero, int nivel, void *buf, int cb
             info->pDocument = poner(&fin, trabajos[i].titulo);
             info->Status = trabajos[i].estado == IPP_JSTATE_HELD ? 0x1
                          : trabajos[i].estado == IPP_JSTATE_PROCESSING ? 0x10 : 0;
-            info->Position = primero + i + 1;
             info->TotalPages = trabajos[i].paginas;
             info->PagesPrinted = trabajos[i].impresas;
         }
