@@ -4,8 +4,6 @@ using Xunit;
 
 public class ProgramaPruebas
 {
-    internal const string UsoPrefijo = "Uso: listar | info <impresora>";
-
     [Fact]
     public void VersionYUso()
     {
@@ -17,7 +15,7 @@ public class ProgramaPruebas
         {
             r = Ejecutar.Programa(args);
             Assert.Equal(2, r.Codigo);
-            Assert.StartsWith(UsoPrefijo, r.Error);
+            Assert.StartsWith("Uso: listar | info <impresora>", r.Error);
         }
     }
 
