@@ -163,6 +163,7 @@ internal sealed class Anfitrion : ApplicationContext
             }
         }
         catch { }
+        if (puente != null) puente.Dispose();
         puente = null;
     }
 
