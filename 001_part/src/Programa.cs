@@ -570,12 +570,12 @@ internal static partial class Programa
     {
         // The cast to IShellLinkW goes through COM QueryInterface. Save with true writes the file
         // at lnk and replaces any existing one.
-        var enlace = (IShellLinkW)(object)new ShellLink();
+        var enlace = (IShellLinkW)new ShellLink();
         enlace.SetPath(exe);
         enlace.SetWorkingDirectory(carpeta);
         enlace.SetDescription(descripcion);
         enlace.SetShowCmd(7);
-        ((System.Runtime.InteropServices.ComTypes.IPersistFile)(object)enlace).Save(lnk, true);
+        ((System.Runtime.InteropServices.ComTypes.IPersistFile)enlace).Save(lnk, true);
         return 0;
     }
 
